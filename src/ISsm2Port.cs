@@ -1,0 +1,41 @@
+namespace ZendeRio
+{
+    /// <summary>
+    /// The kind of adapter the live data link is running over.
+    /// </summary>
+    public enum PortClass
+    {
+        /// <summary>
+        /// UsbSerial has the implicit value 0, so an unset PortClass field reads as UsbSerial.
+        /// </summary>
+        UsbSerial,
+        Bluetooth,
+        /// <summary>
+        /// Values follow declaration order, so inserting a member before Other changes Other's
+        /// value from 2.
+        /// </summary>
+        Other
+    }
+
+    /// <summary>
+    /// The abstraction between the SSM-2 protocol code and a transport.
+    /// </summary>
+    public interface ISsm2Port
+    {
+        /// <summary>Discards any queued/buffered data in the underlying transport.</summary>
+        void ClearBuffers();
+
+        /// <summary>Writes one frame, addressed to <paramref name="txId"/>.</summary>
+        /// <param name="txId">The request's address.</param>
+        /// <param name="payload">The frame data to send.</param>
+        /// <param name="timeoutMs">Bounds the write.</param>
+        void Write(uint txId, byte[] payload, uint timeoutMs);
+
+        /// <summary>
+        /// Reads one reply, addressed from <paramref name="rxId"/>.
+        /// </summary>
+        /// <param name="rxId">The reply's address.</param>
+        /// <param name="timeoutMs">Bounds the read.</param>
+        byte[] Read(uint rxId, uint timeoutMs);
+    }
+}
