@@ -230,7 +230,7 @@ namespace ZendeRio
             // DetectMs is static. It is shortened so the scan fits the wait below, and set back to
             // 1200 once the source is disposed.
             CanWidebandSource.DetectMs = 150;
-            var src = new CanWidebandSource(fake, "auto", 0, 0, s => { }, forTest: true);
+            var src = new CanWidebandSource(fake, "auto", 0, 0, s => { }, runThread: true);
             // until holds the start time, and the loop waits up to 6 s for a reading.
             DateTime until = DateTime.UtcNow;
             while (!src.Valid && (DateTime.UtcNow - until).TotalSeconds < 6) Thread.Sleep(50);
@@ -259,7 +259,7 @@ namespace ZendeRio
             var canLog = new List<string>();
             // The checks below need canLog to hold exactly one line, so the refusal is logged
             // once. Opens staying empty shows the bus was never opened.
-            var badId = new CanWidebandSource(motecBad, "auto", 0, 0x123, s => canLog.Add(s), forTest: true);
+            var badId = new CanWidebandSource(motecBad, "auto", 0, 0x123, s => canLog.Add(s), runThread: true);
             badId.FeedForTest(Frame(0x123, ext: false, 0x00, 0x04, 0, 0, 0, 0, 0, 0xC0));
             System.Threading.Thread.Sleep(150);
             Check(!badId.Valid && double.IsNaN(badId.Afr) && badId.Status.Contains("wideband_can_id=0x123") && badId.Status.Contains("wideband_can_format") && badId.Describe().Contains("NOT READ")
@@ -268,7 +268,7 @@ namespace ZendeRio
             badId.Dispose();
 
             var haltechBad = new FakeBus();
-            var moved = new CanWidebandSource(haltechBad, "haltech", 0, 0x123, null, forTest: false);
+            var moved = new CanWidebandSource(haltechBad, "haltech", 0, 0x123, null, runThread: false);
             // A frame at the maker's 0x2B1 must be ignored once the id is moved. Had it been read,
             // lambda would be 0.875.
             moved.FeedForTest(Frame(0x2B1, ext: false, 0x00, 0x03, 0x80, 0, 0, 0, 0, 0xC0));
@@ -280,7 +280,7 @@ namespace ZendeRio
             moved.Dispose();
 
             // haltec is not among the format keys, so the status has to name it.
-            var badName = new CanWidebandSource(new FakeBus(), "haltec", 0, 0, null, forTest: false);
+            var badName = new CanWidebandSource(new FakeBus(), "haltec", 0, 0, null, runThread: false);
             badName.FeedForTest(Frame(0x2B1, ext: false, 0x00, 0x04, 0, 0, 0, 0, 0, 0xC0));
             Check(!badName.Valid && badName.Status.Contains("wideband_can_format=haltec is not a format"), "a format name this app does not have is said too, not listened for in silence (" + badName.Status + ")");
             badName.Dispose();

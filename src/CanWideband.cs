@@ -125,7 +125,7 @@ namespace ZendeRio {
     private int _state = -1;        // MoTeC sensor state
     private int _ok = -1;           // Bosch sensor1ok
 
-    public CanDecoder(CanFormat format, uint idOverride) {
+    public CanDecoder(CanFormat format, uint idOverride = 0) {
       Format = format;
       _id = idOverride != 0 ? idOverride : format.Id;
     }

@@ -1,23 +1,6 @@
 namespace ZendeRio
 {
     /// <summary>
-    /// The kind of adapter the live data link is running over.
-    /// </summary>
-    public enum PortClass
-    {
-        /// <summary>
-        /// UsbSerial has the implicit value 0, so an unset PortClass field reads as UsbSerial.
-        /// </summary>
-        UsbSerial,
-        Bluetooth,
-        /// <summary>
-        /// Values follow declaration order, so inserting a member before Other changes Other's
-        /// value from 2.
-        /// </summary>
-        Other
-    }
-
-    /// <summary>
     /// The abstraction between the SSM-2 protocol code and a transport.
     /// </summary>
     public interface ISsm2Port

@@ -686,7 +686,7 @@ namespace ZendeRio
                                 if (Same(p.Name, d.Set) &&
                                     p.Class != PortClass.Bluetooth) Add(order, p.Name);
                     foreach (PortInfo p in listed)
-                        if (p.Class == PortClass.Usb) Add(order, p.Name);
+                        if (p.Class == PortClass.UsbSerial) Add(order, p.Name);
                 }
                 // A wideband whose set port was not there is opened as set once
                 // that port appears.
@@ -745,7 +745,7 @@ namespace ZendeRio
             var parts = new List<string>();
             foreach (PortInfo p in listed)
                 parts.Add(p.Name + " " +
-                          (p.Class == PortClass.Usb ? "USB"
+                          (p.Class == PortClass.UsbSerial ? "USB"
                            : p.Class == PortClass.Bluetooth
                                ? "Bluetooth, never opened"
                                : "not a USB adapter, passed over"));
