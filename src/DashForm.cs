@@ -1822,7 +1822,7 @@ namespace ZendeRio
             J2534Device logger = _engine.Simulated ? null : _engine.Device;
             // When the logger is connected, LISTEN uses its open device rather than opening the
             // adapter a second time.
-            if (logger != null && _engine.Link != null) return new ZendeRio.Tune.OpenportCanSource(logger);
+            if (logger != null && _engine.Link != null) return new ZendeRio.Tune.OpenportCanSource(logger, _engine.Bus);
             var factory = AdapterFactory; if (factory == null) throw new InvalidOperationException("No adapter can be opened in this mode.");
             return new ZendeRio.Tune.OpenportCanSource(factory);
         }
