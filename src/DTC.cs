@@ -29,7 +29,7 @@ namespace ZendeRio {
 
         // Where the file has to be - one path, here and nowhere else.
         public static string FilePath {
-            get { return Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "defs"), "dtc-sti-2015.tsv"); }
+            get { return Paths.Defs("dtc-sti-2015.tsv"); }
         }
 
         private static Dictionary<string, string[]> _names;

@@ -415,7 +415,7 @@ namespace ZendeRio
                 var stamp = Path.Combine(outDir, "sidrive-" + phase + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
                 CsvPath = stamp + ".csv";
                 ReportPath = stamp + ".txt";
-                var map = Path.Combine(Paths.Data("scan"), "map.csv");
+                var map = Path.Combine(Paths.ToolOut("scan"), "map.csv");
 
                 var addrs = Hunt.Addresses(phase, map, Say);
                 if (addrs.Count == 0) { Say("no addresses to read - run --scan-map first, or use the quick phase"); CouldNotRun = "There were no addresses to read: scan\\map.csv lists none as implemented."; return; }
