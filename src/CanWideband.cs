@@ -63,7 +63,7 @@ namespace ZendeRio {
         1000, 0x460, false),
       new CanFormat("ecotrons", "Ecotrons",
         "Ecotrons ALM-CAN / ALM-CAN-II",
-        250, 0x0CFF04E1, true),
+        250, 0x0CFF0001, true),
       new CanFormat("zeitronix", "Zt-3 CAN",
         "Zeitronix Zt-3 CAN",
         500, 0x5A, false),
@@ -96,10 +96,10 @@ namespace ZendeRio {
     public static CanFormat ByFrame(CanFrame f) {
       uint id = f.Id;
       if (f.Extended) {
-        // Extended ids are only AEM (0x180 to 0x18F) or Ecotrons (0x0CFF04E1/E2). The same numbers
+        // Extended ids are only AEM (0x180 to 0x18F) or Ecotrons (0x0CFF0001/02). The same numbers
         // as plain ids are not taken for either.
         if (id >= 0x180 && id <= 0x18F) return Find("aem");
-        if (id == 0x0CFF04E1 || id == 0x0CFF04E2) return Find("ecotrons");
+        if (id == 0x0CFF0001 || id == 0x0CFF0002) return Find("ecotrons");
         return null;
       }
       // Both WB2 (0x2B0) and WB1 (0x2B1) map to the one Haltech format.
@@ -240,7 +240,7 @@ namespace ZendeRio {
           else { valid = true; status = "ok, heater " + d[7] + " %"; }
           return true;
         }
-        case "ecotrons": {                         // extended 0x0CFF04E1, little endian
+        case "ecotrons": {                         // extended 0x0CFF0001, little endian
           if (!f.Extended || f.Id != _id || f.Dlc < 8) return false;
           // 0.000244 is about 1/4096, so 4096 raw gives 0.999 lambda.
           lambda = Le16(d, 2) * 0.000244;
