@@ -40,6 +40,7 @@ namespace ZendeRio
         private double _hz;
         private long _rateStartTicks;
         private long _rateStartFixes;
+        private long _lastWholeTicks;
 
         private DragyBleSource(ulong address, int rateHz, Action<string> log)
         {
@@ -136,15 +137,21 @@ namespace ZendeRio
             return "Dragy " + Mac(_address) + " over Bluetooth LE at " + _rateHz + " Hz (" + _status + ")";
         }
 
+        /// <summary>Asks the reader to stop; CloseAll waits for it, since a link is let go slowly.</summary>
         public void Dispose()
         {
             _stop = true;
-            lock (Open) Open.Remove(this);
         }
 
         private void Say(string s) { _status = s; _log("dragy: " + s); }
 
         private void Run()
+        {
+            try { Links(); }
+            finally { lock (Open) Open.Remove(this); }
+        }
+
+        private void Links()
         {
             int dead = 0;
             while (!_stop)
@@ -269,7 +276,11 @@ namespace ZendeRio
                 {
                     Thread.Sleep(100);
                     long now = Stopwatch.GetTimestamp(), n = Interlocked.Read(ref _fixes);
-                    if (n != seen) { seen = n; lastSeen = now; }
+                    if (n != seen)
+                    {
+                        if (seen == before) _status = "receiving fixes at " + _rateHz + " Hz";
+                        seen = n; lastSeen = now;
+                    }
                     else if ((now - lastSeen) * 1000 / Stopwatch.Frequency > SilentLinkMs) { Say("the meter went silent: linking again"); break; }
                     MeasureRate(now, n);
                     if (dev.ConnectionStatus != BluetoothConnectionStatus.Connected) { Say("the link dropped: linking again"); break; }
@@ -306,10 +317,13 @@ namespace ZendeRio
                 foreach (UbxFrame f in _framer.Drain())
                 {
                     NavPvt fix;
-                    if (Ubx.TryParseNavPvt(f, out fix)) { Publish(fix); whole = true; }
+                    if (Ubx.TryParseNavPvt(f, out fix)) { Publish(fix); whole = true; _lastWholeTicks = Stopwatch.GetTimestamp(); }
                 }
+                // A head is salvaged only while no whole frame has come for a second: else the
+                // same fix would be published twice.
                 NavPvt head;
-                if (!whole && _salvager.Push(bytes, out head))
+                bool heads = (Stopwatch.GetTimestamp() - _lastWholeTicks) > Stopwatch.Frequency;
+                if (_salvager.Push(bytes, out head) && !whole && heads)
                 {
                     _speed.Fill(ref head);
                     Publish(head);

@@ -23,7 +23,7 @@ namespace ZendeRio.Tests
             string tmp = Path.Combine(Path.GetTempPath(), "zenderio-test-" + Guid.NewGuid().ToString("N"));
             Data = Path.Combine(tmp, "local");
             Registry = Path.Combine(tmp, "registry");
-            Directory.CreateDirectory(Data);
+            Directory.CreateDirectory(Path.Combine(Data, "RPM Tuner Log"));
             var p = Process.Start(new ProcessStartInfo("sh", Path.Combine(root, "stubs", "register-adapter.sh") + " " + ExeDir + " " + Registry) { UseShellExecute = false, RedirectStandardOutput = true });
             p.WaitForExit();
         }
@@ -45,7 +45,6 @@ namespace ZendeRio.Tests
 
         public string Settings(string lines)
         {
-            Directory.CreateDirectory(DataDir);
             string f = Path.Combine(DataDir, "settings.txt");
             File.WriteAllText(f, lines);
             return f;
@@ -60,7 +59,7 @@ namespace ZendeRio.Tests
                 : new ProcessStartInfo("sh", "-c \"exec " + exe + "\"");
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
-            psi.WorkingDirectory = DataDirOrTemp();
+            psi.WorkingDirectory = DataDir;
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             psi.EnvironmentVariables["ZENDERIO_PROGRAM_READONLY"] = "1";
             psi.EnvironmentVariables["LOCALAPPDATA"] = Data;
@@ -86,12 +85,6 @@ namespace ZendeRio.Tests
                 p.WaitForExit();
                 lock (output) return new Result { Code = p.HasExited ? p.ExitCode : -1, Output = output.ToString() };
             }
-        }
-
-        private string DataDirOrTemp()
-        {
-            Directory.CreateDirectory(DataDir);
-            return DataDir;
         }
 
         public void Dispose()
