@@ -53,9 +53,17 @@ namespace ZendeRio
         {
             lock (_viewers)
             {
-                foreach (Viewer v in _viewers)
+                for (int i = _viewers.Count - 1; i >= 0; i--)
                 {
-                    if (v.Pending != null && ++v.Behind >= SlowSamples) { v.Slow = true; v.Wake.Set(); continue; }
+                    Viewer v = _viewers[i];
+                    if (v.Pending != null && ++v.Behind >= SlowSamples)
+                    {
+                        // Dropped: its connection is closed off this thread, which unblocks a write stuck on it.
+                        v.Slow = true;
+                        _viewers.RemoveAt(i);
+                        ThreadPool.QueueUserWorkItem(delegate { try { v.Context.Response.Abort(); } catch { } v.Wake.Set(); });
+                        continue;
+                    }
                     v.Pending = json;
                     v.Wake.Set();
                 }
@@ -102,11 +110,11 @@ namespace ZendeRio
             }
         }
 
-        private bool MayControl(HttpListenerRequest r)
+        /// <summary>This PC always; another device only while control is on and with the pairing token.</summary>
+        public static bool MayControl(IPAddress remote, string token, bool control, string pairToken)
         {
-            if (IPAddress.IsLoopback(r.RemoteEndPoint.Address)) return true;
-            string token = r.QueryString["token"] ?? r.Headers["X-Token"];
-            return _control && !string.IsNullOrEmpty(PairToken) && token == PairToken;
+            if (IPAddress.IsLoopback(remote)) return true;
+            return control && !string.IsNullOrEmpty(pairToken) && token == pairToken;
         }
 
         private void Serve(HttpListenerContext c)
@@ -120,7 +128,7 @@ namespace ZendeRio
                 {
                     if (c.Request.HttpMethod != "POST") { Send(c, 405, "application/json", "{\"error\":\"POST only\"}"); return; }
                     if (path == "/reset") { Action a = OnReset; if (a != null) a(); Send(c, 200, "application/json", "{\"reset\":true}"); return; }
-                    if (!MayControl(c.Request))
+                    if (!MayControl(c.Request.RemoteEndPoint.Address, c.Request.QueryString["token"] ?? c.Request.Headers["X-Token"], _control, PairToken))
                     {
                         Send(c, 403, "application/json", "{\"error\":" + Json.Str(_control ? "this device is not paired: open the link from Logger > Copy Phone Page Link" : "recording is started and stopped on the PC only") + "}");
                         return;
@@ -157,6 +165,7 @@ namespace ZendeRio
 
         private sealed class Viewer
         {
+            public HttpListenerContext Context;
             public readonly AutoResetEvent Wake = new AutoResetEvent(false);
             public volatile string Pending;
             public int Behind;
@@ -166,7 +175,7 @@ namespace ZendeRio
         /// <summary>One viewer's event stream: only its newest sample is ever waiting.</summary>
         private void Stream(HttpListenerContext c)
         {
-            var v = new Viewer();
+            var v = new Viewer { Context = c };
             try
             {
                 c.Response.StatusCode = 200;
