@@ -53,10 +53,10 @@ namespace ZendeRio.Tests
         /// <summary>Runs the exe with args; input is typed on a terminal when keys is true.</summary>
         public Result Run(string args, string input = null, bool keys = false, int timeoutMs = 60000, string env = null)
         {
-            string exe = "mono " + Path.Combine(ExeDir, "ZendeRio.exe") + " " + args;
+            string exe = Path.Combine(ExeDir, "ZendeRio.exe");
             var psi = keys
-                ? new ProcessStartInfo("script", "-qfec \"" + exe + "\" /dev/null")
-                : new ProcessStartInfo("sh", "-c \"exec " + exe + "\"");
+                ? new ProcessStartInfo("script", "-qfec \"mono " + exe + " " + args + "\" /dev/null")
+                : new ProcessStartInfo("mono", exe + " " + args);
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
             psi.WorkingDirectory = DataDir;
