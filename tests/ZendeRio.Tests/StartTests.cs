@@ -62,5 +62,23 @@ namespace ZendeRio.Tests
                 Assert.True(new FileInfo(shot).Length > 10000, r.ToString());
             }
         }
+    
+        [Fact]
+        public void CtrlCStopsTheConsoleCleanly()
+        {
+            using (var app = new App())
+            {
+                var stopper = new System.Threading.Thread(() =>
+                {
+                    System.Threading.Thread.Sleep(5000);
+                    System.Diagnostics.Process.Start("pkill", "-INT -f \"" + Path.Combine(app.ExeDir, "ZendeRio.exe") + " --console --sim --no-http\"").WaitForExit();
+                });
+                stopper.Start();
+                var r = app.Run("--console --sim --no-http", timeoutMs: 30000);
+                stopper.Join();
+                Assert.Equal(0, r.Code);
+                Assert.Contains("Ctrl+C: stopping", File.ReadAllText(Path.Combine(app.DataDir, "logs", "app.log")));
+            }
+        }
     }
 }
