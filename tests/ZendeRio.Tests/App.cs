@@ -5,6 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
+// The program's runs share the phone page's port and the pty names: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZendeRio.Tests
 {
     /// <summary>
