@@ -12,10 +12,14 @@ namespace ZendeRio.Tests
         private static string Air { get { return Path.Combine(App.Root(), "stubs", "ble-air.txt"); } }
 
         [Fact]
-        public void TheProjectsOwnDragyChecksAllPass()
+        public void TheProjectsOwnDragyChecksAllPassFromTheStart()
         {
-            var said = new System.Text.StringBuilder();
-            Assert.True(DragyTest.Run(s => said.AppendLine(s)) == 0, said.ToString());
+            using (var app = new App())
+            {
+                var r = app.Run("--test-dragy");
+                Assert.True(r.Code == 0, r.ToString());
+                Assert.Contains("ALL PASS", r.Output);
+            }
         }
 
         [Fact]

@@ -9,12 +9,17 @@ namespace ZendeRio.Tests
     public class WidebandTests
     {
         [Fact]
-        public void TheProjectsOwnWidebandAndAuxChecksAllPass()
+        public void TheProjectsOwnWidebandAndAuxChecksAllPassFromTheStart()
         {
-            var said = new System.Text.StringBuilder();
-            Action<string> say = s => said.AppendLine(s);
-            Assert.True(WidebandTest.Run(say) == 0, said.ToString());
-            Assert.True(AuxTest.Run(say) == 0, said.ToString());
+            using (var app = new App())
+            {
+                var wb = app.Run("--test-wideband");
+                Assert.True(wb.Code == 0, wb.ToString());
+                Assert.Contains("ALL PASS", wb.Output);
+                var aux = app.Run("--test-aux");
+                Assert.True(aux.Code == 0, aux.ToString());
+                Assert.Contains("ALL PASS", aux.Output);
+            }
         }
 
         [Fact]
