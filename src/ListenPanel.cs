@@ -126,10 +126,8 @@ namespace ZendeRio
                 _frames.Set(_session.Frames.ToString(Inv));
                 _rate.Set(_session.Rate.ToString("0", Inv));
                 Say(_status, _session.StatusLine);
-                _listen.On = _session.On;
-                _listen.Caption = _session.On ? "STOP LISTENING" : "LISTEN";
-                _record.On = _session.Recording;
-                _record.Caption = _session.Recording ? "STOP RECORDING" : "RECORD";
+                Show(_listen, _session.On, _session.On ? "STOP LISTENING" : "LISTEN");
+                Show(_record, _session.Recording, _session.Recording ? "STOP RECORDING" : "RECORD");
                 _record.Enabled = _session.Recording || _session.State == ListenSession.Phase.Listening;
                 _logs.Enabled = LogsEnabled;
                 string file;
@@ -144,9 +142,17 @@ namespace ZendeRio
                 try { var lc = LoggerConnected; logger = lc != null && lc(); } catch { }
                 if (_note.Visible != logger) _note.Visible = logger;
                 if (_disconnect.Visible != logger) _disconnect.Visible = logger;
-                foreach (Control c in new Control[] { _listen, _record, _logs, _disconnect }) c.Invalidate();
             }
             catch { }
+        }
+
+        /// <summary>A BigButton does not repaint itself when these change: it is asked to, and only then.</summary>
+        private static void Show(BigButton b, bool on, string caption)
+        {
+            if (b.On == on && b.Caption == caption) return;
+            b.On = on;
+            b.Caption = caption;
+            b.Invalidate();
         }
 
         private static void Say(Label l, string text)

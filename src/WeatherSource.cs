@@ -142,8 +142,7 @@ namespace ZendeRio
         private static bool Fill(WeatherObs o, IDictionary p)
         {
             DateTime t;
-            string ts = TuneJson.Str(p, "timestamp");
-            if (ts == null || !DateTime.TryParse(ts, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out t)) return false;
+            if (!When(p, out t)) return false;
             o.ObservedUtc = t;
             o.TempC = Value(p, "temperature");
             o.DewPointC = Value(p, "dewpoint");
@@ -157,16 +156,23 @@ namespace ZendeRio
             foreach (object f in List(Get(_base + "/stations/" + Uri.EscapeDataString(o.StationId) + "/observations?limit=12"), "features"))
             {
                 IDictionary p = Props(f as IDictionary);
-                string ts = TuneJson.Str(p, "timestamp");
                 DateTime t;
                 double dew = Value(p, "dewpoint");
-                if (ts == null || double.IsNaN(dew) || !DateTime.TryParse(ts, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out t)) continue;
+                if (double.IsNaN(dew) || !When(p, out t)) continue;
                 if (t > o.ObservedUtc || (o.ObservedUtc - t).TotalMinutes > BorrowMinutes) continue;
                 o.DewPointC = dew;
                 o.DewPointBorrowed = true;
                 o.DewPointUtc = t;
                 return;
             }
+        }
+
+        /// <summary>An observation's time, in UTC; false when it has none that reads.</summary>
+        private static bool When(IDictionary p, out DateTime utc)
+        {
+            utc = default(DateTime);
+            string ts = TuneJson.Str(p, "timestamp");
+            return ts != null && DateTime.TryParse(ts, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out utc);
         }
 
         private static IDictionary Props(IDictionary d) { return d == null ? null : d["properties"] as IDictionary; }

@@ -43,6 +43,16 @@ namespace ZendeRio.Tests
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", ".."));
         }
 
+        /// <summary>A port nothing on this machine listens on just now.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         /// <summary>The data folder the program uses (LOCALAPPDATA/RPM Tuner Log).</summary>
         public string DataDir { get { return Path.Combine(Data, "RPM Tuner Log"); } }
 

@@ -10,15 +10,6 @@ namespace ZendeRio.Tests
 {
     public class PhonePageTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static string Post(string url)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
@@ -31,7 +22,7 @@ namespace ZendeRio.Tests
         [Fact]
         public void AViewerReadsAPublishedSampleAndThisPcTogglesRecording()
         {
-            int port = FreePort();
+            int port = App.FreePort();
             bool? asked = null;
             using (var server = new DashServer(port, Path.Combine(App.Root(), "web"), () => "{\"params\":[]}", on => { asked = on; return "{\"recording\":" + (on ? "true" : "false") + "}"; }, false, false))
             {
@@ -67,7 +58,7 @@ namespace ZendeRio.Tests
         [Fact]
         public void ASlowViewerNeverHoldsUpPublishAndIsDropped()
         {
-            int port = FreePort();
+            int port = App.FreePort();
             using (var server = new DashServer(port, Path.Combine(App.Root(), "web"), () => "{}", on => "{}", false, false))
             using (var client = new TcpClient("127.0.0.1", port))
             {

@@ -17,10 +17,7 @@ namespace ZendeRio.Tests
             public readonly string Url;
             public Service()
             {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
+                int port = App.FreePort();
                 Url = "http://127.0.0.1:" + port;
                 _p = Process.Start(new ProcessStartInfo("python3", Path.Combine(App.Root(), "stubs", "weather-server.py") + " " + port) { UseShellExecute = false });
                 for (int i = 0; i < 50; i++)
