@@ -59,6 +59,7 @@ namespace ZendeRio.Tests
                 string shot = Path.Combine(app.Data, "dash.png");
                 var r = app.Run("--sim --shot " + shot + " --section listen");
                 Assert.Contains("Link       SIMULATED ECU - no vehicle attached", r.Output);
+                Assert.Contains(r.Output.Split('\n'), l => l.TrimEnd() == "4 danger rules loaded from danger.txt");
                 Assert.True(new FileInfo(shot).Length > 10000, r.ToString());
             }
         }
