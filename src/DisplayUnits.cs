@@ -49,6 +49,7 @@ namespace ZendeRio
             if (key == null) return "";
             if (key == "da") return "ft";
             foreach (ParamDef p in ParamSet.All) if (p.Key == key) return p.Units;
+            foreach (ParamDef p in Params.Raw) if (p.Key == key) return p.Units;
             foreach (DerivedDef d in Params.Derived) if (d.Key == key) return d.Units;
             foreach (AuxChannel a in AuxDefs.Current) if (a.Key == key) return a.Units;
             for (int i = 0; i < GpsKeys.Keys.GetLength(0); i++) if (GpsKeys.Keys[i, 0] == key) return GpsKeys.Keys[i, 2];

@@ -75,6 +75,7 @@ namespace ZendeRio.Tests
                 Assert.Equal(1.0, DisplayUnits.For("boost").Shown(14.5038), 3);
                 Assert.Equal("kPa", DisplayUnits.Caption("map", "psi"));
                 Assert.Equal("100", DisplayUnits.EndLabel("map", 14.5038));
+                Assert.Equal(2.80, DisplayUnits.For("fuel_press").Shown(40.6), 2);
                 Assert.Null(DisplayUnits.For("rpm"));
                 DisplayUnits.Use("imperial");
                 Assert.Null(DisplayUnits.For("coolant"));
