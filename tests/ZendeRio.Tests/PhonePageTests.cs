@@ -27,7 +27,9 @@ namespace ZendeRio.Tests
             using (var server = new DashServer(port, Path.Combine(App.Root(), "web"), () => "{\"params\":[]}", on => { asked = on; return "{\"recording\":" + (on ? "true" : "false") + "}"; }, false, false))
             {
                 string url = "http://127.0.0.1:" + port;
-                Assert.Contains("EventSource(\"/events\")", new WebClient().DownloadString(url + "/"));
+                string page = new WebClient().DownloadString(url + "/");
+                Assert.Contains("EventSource(\"/events\")", page);
+                Assert.Contains("m.derived", page);
                 var req = (HttpWebRequest)WebRequest.Create(url + "/events");
                 using (var resp = req.GetResponse())
                 using (var r = new StreamReader(resp.GetResponseStream()))
