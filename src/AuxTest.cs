@@ -57,8 +57,10 @@ namespace ZendeRio
             // not appear as readings.
             failed += Case(say, "word_offset 2: behind another aux box's two words", Mts(Word(1), Word(2), Word(341), Word(512)), wantA, wantB, 1);
             AuxDefs.WordOffset = wordOffset;
-            // Count 0 maps to the low end and 1023 to the high end of a channel's range.
-            failed += Case(say, "0 and 1023 decode to the ends of the ranges", Mts(Word(0), Word(1023)), first.Lo, second.Hi, 1);
+            // Count 0 maps to the low end and 1023 to the high end of a channel's range. A first
+            // range not starting at 0 gives the bottom stop at count 0 (checked below), so it is fed 1023.
+            failed += Case(say, "0 and 1023 decode to the ends of the ranges", Mts(Word(first.Lo == 0d ? 0 : 1023), Word(1023)),
+                first.Lo == 0d ? first.Lo : first.Hi, second.Hi, 1);
             // The header announces two words but only one byte follows; the stream ends there with
             // no reading and no exception.
             failed += Case(say, "a lone header with no body: no reading, no crash", new byte[] { 178, 130, 2 }, double.NaN, double.NaN, 0);

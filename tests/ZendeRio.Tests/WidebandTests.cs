@@ -19,6 +19,12 @@ namespace ZendeRio.Tests
                 var aux = app.Run("--test-aux");
                 Assert.True(aux.Code == 0, aux.ToString());
                 Assert.Contains("ALL PASS", aux.Output);
+                // A gauge whose first range does not start at 0 reads count 0 as its bottom stop.
+                Directory.CreateDirectory(Path.Combine(app.DataDir, "defs"));
+                File.WriteAllText(Path.Combine(app.DataDir, "defs", "aux-gauge.txt"),
+                    "packet = mts\nboost|0|-15|30|Boost|psi\noil_psi|1|0|100|Oil Pressure|psi\n");
+                var offset = app.Run("--test-aux");
+                Assert.True(offset.Code == 0 && offset.Output.Contains("ALL PASS"), offset.ToString());
             }
         }
 
