@@ -61,6 +61,7 @@ namespace ZendeRio
     private Font _fitFont;
     private SizeF _fitSize;
     private int _fitLen = -1;
+    private string _fitText;
     private float _fitRoom = -1f;
     private float _minW = -1f, _maxW = -1f, _tagW = -1f, _tagH;
 
@@ -153,13 +154,13 @@ namespace ZendeRio
     }
 
     // The value font, scaled down so the rendered text fits roomPx. The result
-    // is cached per text length and room, so repeated paints skip the
+    // is cached per text and room, so repeated paints skip the
     // measuring. size is the measured size for the font returned.
     protected Font FitValue(Graphics g, string text, float roomPx, out SizeF size)
     {
-      // The hit test compares length only, so a different string of the same length reuses the
+      // The hit test compares the text itself, so only the same string reuses the
       // earlier font and size.
-      if (_fitFont != null && text.Length == _fitLen && roomPx == _fitRoom)
+      if (_fitFont != null && text.Length == _fitLen && text == _fitText && roomPx == _fitRoom)
       {
         size = _fitSize;               // no floating compare of measured widths
         return _fitFont;
@@ -184,6 +185,7 @@ namespace ZendeRio
       _fitFont = fit;
       _fitSize = sz;
       _fitLen = text.Length;
+      _fitText = text;
       _fitRoom = roomPx;
       size = sz;
       return fit;
