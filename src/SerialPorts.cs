@@ -106,8 +106,9 @@ namespace ZendeRio
                 return PortClass.UsbSerial;
             // When the arbiter gave a path, the path alone decides. The device-name prefixes are
             // used only when there is none.
-            if (p.Length > 0) return PortClass.Other;
+            if (p.Length > 0) return PortClass.Real;
             foreach (string u in UsbDevices) if (d.StartsWith(u)) return PortClass.UsbSerial;
+            if (d.StartsWith(@"\device\serial")) return PortClass.Real;
             return PortClass.Other;
         }
 
