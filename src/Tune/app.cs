@@ -254,8 +254,8 @@ namespace ZendeRio.Tune
 			bool empty;
 			// The file pair is kept once any frame was counted.
 			lock (_lock) empty = _sidecar.Frames == 0;
+			if (!empty) { try { Finish(); } catch (Exception) {} return; }
 			Close();
-			if (!empty) return;
 			try { File.Delete(Path); } catch (Exception) {}
 			try { File.Delete(SidecarPath(Path)); } catch (Exception) {}
 		}
