@@ -54,7 +54,7 @@ namespace ZendeRio {
             new Check { Name="Manifold pressure", Pid=0x0B, Units="kPa", Tolerance=6,
                         Obd=d => d[0],
                         SsmAddr=0x0D, SsmLen=1, SsmExpr="x*37/255", ToObdUnits=Psi2Kpa },
-            new Check { Name="Throttle position", Pid=0x45, Units="%",   Tolerance=5,
+            new Check { Name="Throttle position", Pid=0x11, Units="%",   Tolerance=5,
                         Obd=d => d[0] * 100.0 / 255.0,
                         SsmAddr=0x15, SsmLen=1, SsmExpr="x*100/255", ToObdUnits=v=>v },
         };

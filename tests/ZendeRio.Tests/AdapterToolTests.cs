@@ -52,6 +52,7 @@ namespace ZendeRio.Tests
             {
                 var r = app.Run("--verify");
                 Assert.Contains("match exactly", r.Output);
+                Assert.Matches(@"Throttle position \(%\) .*  PASS", r.Output);
             }
         }
 
