@@ -380,8 +380,8 @@ namespace ZendeRio {
     Status = _sticky;      // on the page now, not after a timeout
     // one message per locked stretch
     if (_unsavedTold) return; _unsavedTold = true;
-    var told2 = SafeFile.Failed;
-    if (told2 != null) { try { told2("could not save a run to " + csv + ": " + ex.Message + " - it is kept and written with the next run that can be"); } catch { } }
+    var failed = SafeFile.Failed;
+    if (failed != null) { try { failed("could not save a run to " + csv + ": " + ex.Message + " - it is kept and written with the next run that can be"); } catch { } }
    }
   }
   // the first file of the numbered series that does not exist yet or whose first line is this header
