@@ -60,7 +60,6 @@ namespace ZendeRio
 
     private Font _fitFont;
     private SizeF _fitSize;
-    private int _fitLen = -1;
     private string _fitText;
     private float _fitRoom = -1f;
     private float _minW = -1f, _maxW = -1f, _tagW = -1f, _tagH;
@@ -138,8 +137,8 @@ namespace ZendeRio
       // against the font FitValue actually started from.
       if (_fitFont != null && !ReferenceEquals(_fitFont, _valFont)) _fitFont.Dispose();
       _fitFont = null;
-      // A length of -1 matches no text, so the next FitValue measures again with the new font.
-      _fitLen = -1;
+      // A null text matches no text, so the next FitValue measures again with the new font.
+      _fitText = null;
       _capFont.Dispose(); _valFont.Dispose();
       _capFont = new Font("Segoe UI", big ? 9f : 8f, FontStyle.Bold);
       _valFont = new Font("Segoe UI", big ? 34f : 19f, FontStyle.Bold);
@@ -160,7 +159,7 @@ namespace ZendeRio
     {
       // The hit test compares the text itself, so only the same string reuses the
       // earlier font and size.
-      if (_fitFont != null && text.Length == _fitLen && text == _fitText && roomPx == _fitRoom)
+      if (_fitFont != null && text == _fitText && roomPx == _fitRoom)
       {
         size = _fitSize;               // no floating compare of measured widths
         return _fitFont;
@@ -184,7 +183,6 @@ namespace ZendeRio
         _fitFont.Dispose();
       _fitFont = fit;
       _fitSize = sz;
-      _fitLen = text.Length;
       _fitText = text;
       _fitRoom = roomPx;
       size = sz;
