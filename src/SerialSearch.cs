@@ -588,6 +588,8 @@ namespace ZendeRio
             try
             {
                 long start = MonoClock.NowMs();
+                // Listed before the grace wait, so a port plugged in during it counts as appeared.
+                HashSet<string> seen = Names(SerialPorts.List());
                 // During GraceMs the set ports get their chance first. The loop ends early once no
                 // missing gauge has a decoder of its own to wait on.
                 while (grace && !_stop && MonoClock.NowMs() - start < GraceMs)
@@ -606,7 +608,6 @@ namespace ZendeRio
                     Nap(100);
                 }
 
-                HashSet<string> seen = Names(SerialPorts.List());
                 long next = MonoClock.NowMs() + PollMs;
                 long again = -1;
                 bool first = true;

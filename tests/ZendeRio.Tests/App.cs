@@ -53,6 +53,12 @@ namespace ZendeRio.Tests
             return port;
         }
 
+        /// <summary>Lists a serial port in the registry store, as Windows lists a USB adapter that is plugged in.</summary>
+        public void ListPort(string port)
+        {
+            Process.Start(new ProcessStartInfo("sh", Path.Combine(Root(), "stubs", "register-port.sh") + " " + port + " " + Registry) { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+        }
+
         /// <summary>The data folder the program uses (LOCALAPPDATA/RPM Tuner Log).</summary>
         public string DataDir { get { return Path.Combine(Data, "RPM Tuner Log"); } }
 
@@ -64,7 +70,7 @@ namespace ZendeRio.Tests
         }
 
         /// <summary>Runs the exe with args; input is typed on a terminal when keys is true.</summary>
-        public Result Run(string args, string input = null, bool keys = false, int timeoutMs = 60000, string env = null)
+        public Result Run(string args, string input = null, bool keys = false, int timeoutMs = 60000, string env = null, Action<string> onLine = null)
         {
             string exe = Path.Combine(ExeDir, "ZendeRio.exe");
             var psi = keys
@@ -82,7 +88,7 @@ namespace ZendeRio.Tests
             var output = new StringBuilder();
             using (var p = new Process { StartInfo = psi })
             {
-                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); if (onLine != null && e.Data != null) onLine(e.Data); };
                 p.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 p.Start();
                 p.BeginOutputReadLine();

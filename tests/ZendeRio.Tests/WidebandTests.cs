@@ -39,7 +39,28 @@ namespace ZendeRio.Tests
             }
         }
 
-        /// <summary>socat's pty linked at a port name, with stubs/meter.py writing into its other end.</summary>
+        [Fact]
+        public void AWidebandPortPluggedInWhileTheOilGaugeIsAwaitedIsOpenedAsSet()
+        {
+            using (var app = new App())
+            using (var oil = new MeterOnPty("/dev/ttyUSB9", null))
+            {
+                MeterOnPty wideband = null;
+                app.ListPort("/dev/ttyUSB9");
+                app.Settings("wideband=apsx\nwideband_port=/dev/ttyUSB8\naux_port=/dev/ttyUSB9\n");
+                // The wideband's port appears once it has failed to open, inside the 3 s the silent oil gauge is waited for.
+                var r = app.Run("--console", "~14000|q", keys: true, env: "LD_PRELOAD=" + Path.Combine(app.ExeDir, "libptyshim.so"), onLine: line =>
+                {
+                    if (wideband != null || !line.Contains("/dev/ttyUSB8 would not open")) return;
+                    wideband = new MeterOnPty("/dev/ttyUSB8", "apsx");
+                    app.ListPort("/dev/ttyUSB8");
+                });
+                using (wideband)
+                    Assert.True(r.Output.Contains("wideband on /dev/ttyUSB8 now that the port is there"), r.ToString());
+            }
+        }
+
+        /// <summary>socat's pty linked at a port name, with stubs/meter.py of a kind, if one is given, writing into its other end.</summary>
         internal sealed class MeterOnPty : IDisposable
         {
             private readonly Process _socat, _meter;
@@ -50,7 +71,7 @@ namespace ZendeRio.Tests
                 string other = Path.Combine(Path.GetTempPath(), "meter-" + Guid.NewGuid().ToString("N"));
                 _socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + other) { UseShellExecute = false });
                 for (int i = 0; i < 50 && !File.Exists(other); i++) Thread.Sleep(100);
-                _meter = Process.Start(new ProcessStartInfo("python3", Path.Combine(App.Root(), "stubs", "meter.py") + " " + kind + " " + other + " --aux") { UseShellExecute = false });
+                if (kind != null) _meter = Process.Start(new ProcessStartInfo("python3", Path.Combine(App.Root(), "stubs", "meter.py") + " " + kind + " " + other + " --aux") { UseShellExecute = false });
                 Thread.Sleep(500);
             }
             public void Dispose()
